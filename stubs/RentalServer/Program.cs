@@ -66,19 +66,16 @@ app.Map("/usb-friends/v1/open", async context =>
     }
     await socket.SendAsync(Encoding.ASCII.GetBytes(reply), WebSocketMessageType.Text, true, context.RequestAborted);
     if (session == null) return;
-    session.End.CancelAfter(session.EndsUtc - DateTime.UtcNow);
-    try
+    session.End.CancelAfter(TimeSpan.FromTicks(Math.Max(0, (session.EndsUtc - DateTime.UtcNow).Ticks)));
+    // Silent until the lease ends, a new open replaces the session, or the guest closes the socket.
+    var ended = new TaskCompletionSource();
+    using (session.End.Token.Register(() => ended.TrySetResult()))
     {
-        // Silent until the lease ends or the guest closes the socket.
-        using var both = CancellationTokenSource.CreateLinkedTokenSource(session.End.Token, context.RequestAborted);
-        while ((await socket.ReceiveAsync(new byte[128], both.Token)).MessageType != WebSocketMessageType.Close) { }
+        try { await Task.WhenAny(socket.ReceiveAsync(new byte[128], context.RequestAborted), ended.Task); }
+        catch (Exception) { }
     }
-    catch (Exception) { }
-    finally
-    {
-        lock (gate) if (holder == session) holder = null;
-        session.End.Cancel();
-    }
+    lock (gate) if (holder == session) holder = null;
+    session.End.Cancel();
     if (socket.State == WebSocketState.Open)
         await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "lease ended", CancellationToken.None);
 });
