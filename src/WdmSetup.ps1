@@ -51,9 +51,8 @@ function Invoke-PnpUtil([string[]]$Arguments) {
     }
 }
 
-$reader = Find-ReaderInf
 if ($Mode -eq 'ClientProbe') {
-    if (-not $reader) { [Console]::Out.WriteLine('SIGMA_DRIVERS_NEED_SIGMA') }
+    if (-not (Find-ReaderInf)) { [Console]::Out.WriteLine('SIGMA_DRIVERS_NEED_SIGMA') }
     elseif ((Find-Inf $Published $ReaderId 'oem*.inf') -and (Find-Inf $Published $ControllerId 'oem*.inf')) { [Console]::Out.WriteLine('SIGMA_DRIVERS_READY') }
     else { [Console]::Out.WriteLine('SIGMA_DRIVERS_PREPARE') }
     exit 0
@@ -76,6 +75,7 @@ if (-not $identity.IsInRole([Security.Principal.WindowsBuiltInRole]::Administrat
     exit $elevated.ExitCode
 }
 
+$reader = Find-ReaderInf
 if (-not $reader) { throw 'Нажмите «Скачать Sigma» и установите Sigma Plus. В её папке нет драйвера считывателя.' }
 if ($Mode -eq 'ClientRepair') {
     foreach ($inf in Find-Inf $Published $ReaderId 'oem*.inf') {
