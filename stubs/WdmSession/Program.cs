@@ -40,7 +40,7 @@ namespace UsbFriends
                 }
                 Console.WriteLine("STATE PORT 1");
                 string line;
-                while ((line = Console.ReadLine()) != null && line.Trim().TrimStart('\uFEFF') != "STOP") { }
+                while ((line = Console.ReadLine()) != null && line.Trim() != "STOP") { }
                 Console.WriteLine("STATE DISCONNECTING");
             }
             Console.WriteLine("STATE RELEASED");
