@@ -105,7 +105,13 @@ app.Map("/usb-friends/v1/data", async context =>
         for (int count; (count = await stream.ReadAsync(buffer, relay.Token)) > 0;)
             await socket.SendAsync(buffer.AsMemory(0, count), WebSocketMessageType.Binary, true, relay.Token);
     });
-    await Task.WhenAny(upload, download);
+    // When the reader ends first, a close frame after its last data frame, and waiting for the
+    // guest's side to end, keep Kestrel from dropping frames still queued at dispose.
+    if (await Task.WhenAny(upload, download) == download && download.IsCompletedSuccessfully)
+    {
+        try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "device closed", relay.Token); await upload; }
+        catch (Exception) { }
+    }
     relay.Cancel();
     reader.Close();
     try { await Task.WhenAll(upload, download); } catch (Exception) { }
