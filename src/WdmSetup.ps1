@@ -82,7 +82,8 @@ if ($Mode -eq 'ClientRepair') {
         Invoke-PnpUtil @('/delete-driver', $inf.Name, '/uninstall', '/force')
     }
 }
-elseif (-not (Find-Inf $Published $ControllerId 'oem*.inf')) {
+# Repair also installs a missing controller, so the probe after it can report ready.
+if (-not (Find-Inf $Published $ControllerId 'oem*.inf')) {
     if (-not $VendorArchive -or -not (Test-Path -LiteralPath $VendorArchive)) { throw 'В папке WDM нет архива classic-wdm.zip. Распакуйте архив программы целиком.' }
     # Expanded outside this folder, which ClientDrivers removes only when it is empty.
     $expanded = Join-Path ([IO.Path]::GetTempPath()) ('UsbFriends-WDM-' + [guid]::NewGuid().ToString('N'))
