@@ -1,15 +1,8 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Shapes;
-using System.Windows.Threading;
 
 namespace UsbFriends
 {
@@ -18,7 +11,7 @@ namespace UsbFriends
         private const string Ready = "SIGMA_DRIVERS_READY";
         private const string Prepare = "SIGMA_DRIVERS_PREPARE";
         private const string NeedSigma = "SIGMA_DRIVERS_NEED_SIGMA";
-        private static readonly string PowerShell = System.IO.Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
+        private static readonly string PowerShell = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
 
         internal static void EnsureReady(Action<string> status) { PrepareDrivers(status, false); }
         internal static void Repair(Action<string> status) { PrepareDrivers(status, true); }
@@ -26,25 +19,25 @@ namespace UsbFriends
         private static void PrepareDrivers(Action<string> status, bool repair)
         {
             status("Проверяем контроллер USB и драйвер считывателя Alcor…");
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "UsbFriends-ClientSetup-" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(dir);
-            string script = System.IO.Path.Combine(dir, "WdmSetup.ps1");
-            string session = System.IO.Path.Combine(dir, "WdmSession.exe");
+            string dir = Path.Combine(Path.GetTempPath(), "UsbFriends-ClientSetup-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string script = Path.Combine(dir, "WdmSetup.ps1");
+            string session = Path.Combine(dir, "WdmSession.exe");
             try
             {
-                using (System.IO.Stream source = typeof(ClientDrivers).Assembly.GetManifestResourceStream("UsbFriends.WdmSetup.ps1"))
-                using (System.IO.FileStream output = new System.IO.FileStream(script, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None))
+                using (Stream source = typeof(ClientDrivers).Assembly.GetManifestResourceStream("UsbFriends.WdmSetup.ps1"))
+                using (FileStream output = new FileStream(script, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     if (source == null) throw new InvalidOperationException("В сборке отсутствует установщик драйверов.");
                     source.CopyTo(output);
                 }
                 // This read handle stays open across every RunSetup call, and File.OpenRead shares
                 // it for reading only, so the script cannot be rewritten while PowerShell runs it.
-                using (System.IO.FileStream kept = System.IO.File.OpenRead(script))
+                using (FileStream kept = File.OpenRead(script))
                 {
                     // The script is hashed again after it is written and compared with the
                     // embedded copy, so a temp file altered after it was written is never run.
-                    using (System.IO.Stream shipped = typeof(ClientDrivers).Assembly.GetManifestResourceStream("UsbFriends.WdmSetup.ps1"))
+                    using (Stream shipped = typeof(ClientDrivers).Assembly.GetManifestResourceStream("UsbFriends.WdmSetup.ps1"))
                     using (SHA256 hasher = SHA256.Create())
                         if (!string.Equals(Convert.ToBase64String(hasher.ComputeHash(shipped)), Convert.ToBase64String(hasher.ComputeHash(kept)), StringComparison.Ordinal))
                             throw new IOException("Установщик драйверов изменился. Повторно откройте программу.");
@@ -55,20 +48,20 @@ namespace UsbFriends
                     if (state == NeedSigma) throw new InvalidOperationException("Нажмите «Скачать Sigma» и установите Sigma Plus. Затем нажмите «Подключиться», чтобы подготовить драйверы.");
                     if (state != Prepare && state != Ready) throw new IOException("Не удалось определить состояние драйверов.");
                     status(repair ? "Готовим переустановку драйвера Alcor. Подтвердите запрос администратора Windows." : "Устанавливаем недостающие драйверы. Подтвердите запрос администратора Windows.");
-                    string adapterPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WDM", "WdmSession.exe");
+                    string adapterPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WDM", "WdmSession.exe");
                     if (!File.Exists(adapterPath)) throw new FileNotFoundException("Распакуйте архив целиком. Рядом с программой нужна папка WDM.");
                     File.Copy(adapterPath, session);
                     // Same pattern: the copied session executable stays locked against writes from
                     // the hash check through the prepare or repair run.
-                    using (System.IO.FileStream kernel = System.IO.File.OpenRead(session))
+                    using (FileStream kernel = File.OpenRead(session))
                     using (SHA256 hasher = SHA256.Create())
                     {
                         // The copy must match this fixed SHA-256 digest, written as uppercase hex
                         // without dashes.
                         if (BitConverter.ToString(hasher.ComputeHash(kernel)).Replace("-", "") != "D6B800A366A53680402D6AA1910F32AFF0FD5FDACAE95FCDED6ED3474AFD97A1")
                             throw new IOException("Повреждён компонент WDM. Распакуйте архив этой версии ещё раз.");
-                        string archive = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(adapterPath), "classic-wdm.zip");
-                        RunSetup(script, repair ? "ClientRepair" : "ClientPrepare", System.IO.File.Exists(archive) ? archive : null);
+                        string archive = Path.Combine(Path.GetDirectoryName(adapterPath), "classic-wdm.zip");
+                        RunSetup(script, repair ? "ClientRepair" : "ClientPrepare", File.Exists(archive) ? archive : null);
                     }
                     // Probe again afterwards, because the setup run can return 0 before Windows
                     // has finished accepting the drivers.
@@ -80,9 +73,9 @@ namespace UsbFriends
                 // Files are deleted before the directory because Directory.Delete with false fails
                 // on a non-empty directory. File.Delete does not throw for a missing file, so an
                 // early failure before the copy still cleans up.
-                System.IO.File.Delete(session);
-                System.IO.File.Delete(script);
-                System.IO.Directory.Delete(dir, false);
+                File.Delete(session);
+                File.Delete(script);
+                Directory.Delete(dir, false);
             }
         }
 
@@ -93,7 +86,7 @@ namespace UsbFriends
             ProcessStartInfo start = new ProcessStartInfo(PowerShell, args)
             {
                 UseShellExecute = false, CreateNoWindow = true,
-                WorkingDirectory = System.IO.Path.GetDirectoryName(script),
+                WorkingDirectory = Path.GetDirectoryName(script),
                 RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
             };
