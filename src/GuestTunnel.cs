@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -8,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -72,18 +70,16 @@ namespace UsbFriends {
             {
                 try {
                     var verifiedTls = new int[1];
-                    var uri = new UriBuilder("wss://tunnel.example/usb-friends/v1/data");
+                    var uri = new UriBuilder(BaseUrl + "data");
                     // The wss address becomes https on port 443 so HttpWebRequest can send a HEAD
                     // to it.
                     uri.Scheme = Uri.UriSchemeHttps; uri.Port = 443;
-                    var target = uri.Uri;
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(target);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri.Uri);
                     request.Method = "HEAD"; request.AllowAutoRedirect = false; request.KeepAlive = false;
                     // A fresh connection group name keeps the request off any pooled connection.
                     // Together with KeepAlive off, this makes the TLS handshake and the callback
                     // run for this request.
                     request.ConnectionGroupName = Guid.NewGuid().ToString("N");
-                    verifiedTls[0] = 0;
                     request.ServerCertificateValidationCallback = (sender, cert, chain, errors) => {
                         bool ok = cert != null && errors == System.Net.Security.SslPolicyErrors.None;
                         if (ok) Interlocked.Exchange(ref verifiedTls[0], 1);
@@ -172,8 +168,7 @@ namespace UsbFriends {
                         }
                     }
                     await SendTextAsync(control, "OPEN2 " + code, setup.Token).ConfigureAwait(false);
-                    string line = await ReceiveTextAsync(control, setup.Token).ConfigureAwait(false);
-                    string answer = line; int remaining;
+                    string answer = await ReceiveTextAsync(control, setup.Token).ConfigureAwait(false); int remaining;
                     // The timed form is either "SESSION <code> <seconds>" with seconds from 1 to
                     // 3600, or "BUSY <seconds>" with 0 to 3600. An empty reply fails both and
                     // throws. BusyException is also an InvalidOperationException, so it reaches
@@ -199,12 +194,12 @@ namespace UsbFriends {
         private static TcpListener Listen() {
             using (var random = RandomNumberGenerator.Create()) {
                 byte[] bytes = new byte[2];
-                for (int first = 0; first < 16; first++) {
+                for (int attempt = 0; attempt < 16; attempt++) {
                     random.GetBytes(bytes);
                     // The first try asks the OS for any free port and keeps it only if it is 40000
                     // or above. Later tries pick from 40000 to 65535. For example, random bytes
                     // read as 50000 give 50000 % 25536 = 24464, so the port is 64464.
-                    int candidate = first == 0 ? 0 : 40000 + BitConverter.ToUInt16(bytes, 0) % 25536;
+                    int candidate = attempt == 0 ? 0 : 40000 + BitConverter.ToUInt16(bytes, 0) % 25536;
                     var result = new TcpListener(IPAddress.Loopback, candidate);
                     result.ExclusiveAddressUse = true;
                     // The backlog is 4. A port below 40000 falls through to Stop, and the loop
