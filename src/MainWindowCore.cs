@@ -225,7 +225,7 @@ namespace UsbFriends
             {
                 // A RemainingSeconds of zero or less means the release time is unknown. No
                 // countdown is started in that case.
-                busyUntilUtc = ex.RemainingSeconds <= 0 ? null : (DateTime?)DateTime.UtcNow.AddSeconds(ex.RemainingSeconds);
+                busyUntilUtc = ex.RemainingSeconds <= 0 ? null : DateTime.UtcNow.AddSeconds(ex.RemainingSeconds);
                 if (busyUntilUtc != null)
                     monitor.Start();
                 DisplayLeaseTime();
@@ -283,12 +283,11 @@ namespace UsbFriends
 
         async Task AttachAsync(DeviceRow reader)
         {
-            Action<string> changed = null;
             WdmClientSession session = new WdmClientSession();
             wdm = session;
             SetStatus("Подтвердите запуск компонента WDM в окне Windows.", false);
             string failure = null;
-            changed = state => Dispatcher.BeginInvoke(new Action(() =>
+            Action<string> changed = state => Dispatcher.BeginInvoke(new Action(() =>
                 WdmStateChanged(session, state)));
             try
             {
@@ -594,7 +593,7 @@ namespace UsbFriends
             GuestCode.Visibility = idle && !reveal ? Visibility.Visible : Visibility.Collapsed;
             GuestPlainCode.Visibility = reveal ? Visibility.Visible : Visibility.Collapsed;
             GuestPlainCode.IsEnabled = GuestCode.IsEnabled = ShowGuestCode.IsEnabled = enabled;
-            GuestLabel.Target = reveal ? GuestPlainCode : (UIElement)GuestCode;
+            GuestLabel.Target = reveal ? GuestPlainCode : GuestCode;
         }
 
         void GuestVisibilityChanged(object sender, RoutedEventArgs e)
