@@ -17,7 +17,7 @@ namespace UsbFriends
     /// index to the LAN adapter so the connection stays off the tunnelled route.</summary>
     internal sealed class GuestDirectRoute : IDisposable
     {
-        private const string Host = "tunnel.example", Authority = "tunnel.example:443";
+        private const string Authority = "tunnel.example:443";
         private const int UnicastIf = 31;                       // IPPROTO_IP
         private static readonly IPAddress PublishedAddress = IPAddress.Parse("203.0.113.10");
         private readonly TcpListener listener;
