@@ -148,14 +148,14 @@ namespace UsbFriends
                     await ReplyAsync(input, "200 Connection Established").ConfigureAwait(false);
                 }
                 NetworkStream remote = upstream.GetStream();
-                Task right = input.CopyToAsync(remote, 32768);
-                Task left = remote.CopyToAsync(input, 32768);
+                Task upload = input.CopyToAsync(remote, 32768);
+                Task download = remote.CopyToAsync(input, 32768);
                 // When either direction ends, both sockets are closed so the other copy stops;
                 // WhenAll then observes both results.
-                await Task.WhenAny(right, left).ConfigureAwait(false);
+                await Task.WhenAny(upload, download).ConfigureAwait(false);
                 peer.Close();
                 upstream.Close();
-                await Task.WhenAll(right, left).ConfigureAwait(false);
+                await Task.WhenAll(upload, download).ConfigureAwait(false);
             }
             catch (Exception) { }
             finally
