@@ -100,7 +100,7 @@ namespace UsbFriends {
       // used, because Version throws on malformed text.
       if (release == null || (release.Schema != null && release.Schema != 1) ||
           !Regex.IsMatch(release.VersionText ?? "", @"\A[0-9]{1,3}(?:\.[0-9]{1,3}){3}\z") || release.Version < minimum ||
-          !Regex.IsMatch(release.Hash ?? "", @"\A[0-9a-fA-F]{64}\z") || release.Size < 65536 || release.Size > 512L * 1024 * 1024 ||
+          !Regex.IsMatch(release.Hash ?? "", @"\A[0-9a-fA-F]{64}\z") || release.Size < 65536 || release.Size > MaxBytes ||
           !Regex.IsMatch(release.CheckedAt ?? "", @"(?:Z|\+00:00)\z") ||
           !DateTimeOffset.TryParse(release.CheckedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out checkedAt) ||
           checkedAt < now.AddHours(-48) || checkedAt > now.AddMinutes(5)) throw new InvalidDataException("Сведения о резервной копии Sigma Plus устарели или повреждены.");
@@ -130,8 +130,7 @@ namespace UsbFriends {
             // Aborting the request is how both timers interrupt a blocked read or response.
             using (idle.Token.Register(request.Abort))
             using (source.Token.Register(request.Abort)) {
-              using (WebResponse raw = await request.GetResponseAsync().ConfigureAwait(false)) {
-                HttpWebResponse response = (HttpWebResponse)raw;
+              using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false)) {
                 pulse();
                 if (response.StatusCode == HttpStatusCode.OK)
                   return await consume(response, source.Token, pulse).ConfigureAwait(false);
@@ -171,12 +170,10 @@ namespace UsbFriends {
     internal static async Task<string> DownloadAsync(Action<string> status, CancellationToken cancel) {
       string directory = DownloadsFolder();
       Version minimum = KnownVersion;
-      byte[] officialBytes;
-      Release official;
       try {
-        officialBytes = await Get(OfficialPage, u => Official(u) && u.AbsolutePath == OfficialPage.AbsolutePath,
+        byte[] officialBytes = await Get(OfficialPage, u => Official(u) && u.AbsolutePath == OfficialPage.AbsolutePath,
           TimeSpan.FromSeconds(20), cancel, (r, t, pulse) => ReadSmall(r, 2 * 1024 * 1024, t)).ConfigureAwait(false);
-        official = FromOfficialPage(Encoding.UTF8.GetString(officialBytes));
+        Release official = FromOfficialPage(Encoding.UTF8.GetString(officialBytes));
         // The mirror may not offer anything older than the official page listed. If the page
         // failed, KnownVersion is the floor.
         minimum = official.Version;
