@@ -53,12 +53,12 @@ namespace UsbFriends
                     File.Copy(adapterPath, session);
                     // Same pattern: the copied session executable stays locked against writes from
                     // the hash check through the prepare or repair run.
-                    using (FileStream kernel = File.OpenRead(session))
+                    using (FileStream copied = File.OpenRead(session))
                     using (SHA256 hasher = SHA256.Create())
                     {
                         // The copy must match this fixed SHA-256 digest, written as uppercase hex
                         // without dashes.
-                        if (BitConverter.ToString(hasher.ComputeHash(kernel)).Replace("-", "") != "D6B800A366A53680402D6AA1910F32AFF0FD5FDACAE95FCDED6ED3474AFD97A1")
+                        if (BitConverter.ToString(hasher.ComputeHash(copied)).Replace("-", "") != "D6B800A366A53680402D6AA1910F32AFF0FD5FDACAE95FCDED6ED3474AFD97A1")
                             throw new IOException("Повреждён компонент WDM. Распакуйте архив этой версии ещё раз.");
                         string archive = Path.Combine(Path.GetDirectoryName(adapterPath), "classic-wdm.zip");
                         RunSetup(script, repair ? "ClientRepair" : "ClientPrepare", File.Exists(archive) ? archive : null);
