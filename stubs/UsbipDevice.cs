@@ -34,7 +34,7 @@ namespace UsbFriends
                 while (true)
                 {
                     TcpClient client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                    var serving = Task.Run(() => Serve(client));
+                    _ = Task.Run(() => Serve(client));
                 }
             }
             catch (Exception)
